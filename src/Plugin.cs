@@ -290,10 +290,10 @@ namespace GambleCartPack
 
             // 2. Start Harmony patching for all gameplay features
             _harmony = new Harmony(ModGuid);
-            _harmony.PatchAll(typeof(Patches));
-            _harmony.PatchAll(typeof(ShopOnlyGambleCartsPatches));
-            _harmony.PatchAll(typeof(StaminaRegenPatch));
-            _harmony.PatchAll(typeof(SoloWinLastStandPatches));
+            _harmony.CreateClassProcessor(typeof(Patches)).Patch();
+            _harmony.CreateClassProcessor(typeof(ShopOnlyGambleCartsPatches)).Patch();
+            _harmony.CreateClassProcessor(typeof(StaminaRegenPatch)).Patch();
+            _harmony.CreateClassProcessor(typeof(SoloWinLastStandPatches)).Patch();
             LateJoinPlusCallsUnlocker.Install(_harmony);
 
             // 3. Initialize Solo Win monitor
@@ -309,7 +309,7 @@ namespace GambleCartPack
                 }
                 else
                 {
-                    _harmony.PatchAll(typeof(BetterHealsPatches));
+                    _harmony.CreateClassProcessor(typeof(BetterHealsPatches)).Patch();
                     Log.LogInfo("Integrated BetterHeals module enabled (team packs, extraction heal, custom revive, ShopPopulateItemVolumes fix).");
                 }
             }

@@ -1,0 +1,55 @@
+// Test helper: resets the engine, hosts and the mod's per-run state, then starts the plug-in the
+// way the chainloader does (a GameObject with GambleCartPack.Plugin added).
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GambleCartPack;
+using HarmonyLib;
+using Photon.Pun;
+using REPOLib.Modules;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GambleCartPack.Tests
+{
+    internal static class TestHost
+    {
+        internal static string Folder;
+
+        internal static void Reset()
+        {
+            EngineLoop.Reset();
+            new Harmony(Plugin.ModGuid).UnpatchAll(Plugin.ModGuid);
+            Chainloader.PluginInfos.Clear();
+            BepInEx.Logging.ManualLogSource.Lines.Clear();
+            Items.Clear();
+            PhotonNetwork.InRoom = false;
+            PhotonNetwork.IsMasterClient = true;
+            PhotonNetwork.SentToOthers.Clear();
+            Folder = Path.Combine(Path.GetTempPath(), "gcp-tests-" + Guid.NewGuid().ToString("N"));
+            Paths.ConfigPath = Path.Combine(Folder, "config");
+            StatsManager.saveFolder = Path.Combine(Folder, "saves");
+            SetStatic(typeof(GambleCartRegistry), "_registered", false);
+            SetStatic(typeof(Plugin), "_lateJoinOverrideApplied", false);
+            SetStatic(typeof(StaminaRegenPatch), "_seenController", null);
+            Plugin.RolledValuables.Clear();
+            Plugin.PendingTestCartSpawn = false;
+            Plugin.PendingTestUpgradeLevel = 0;
+            GambleLuckManager.ResetLocal();
+            SoloWinLastStandManager.ResetForNewLevel();
+        }
+
+        /// <summary>Resets, lets the caller set up the scene, then starts the plug-in.</summary>
+        internal static Plugin Start(Action setup = null)
+        {
+            Reset();
+            setup?.Invoke();
+            return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        }
+
+        internal static void SetStatic(Type type, string name, object value) =>
+            AccessTools.Field(type, name).SetValue(null, value);
+    }
+}
