@@ -49,6 +49,20 @@ namespace GambleCartPack.Tests
             return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
 
+        /// <summary>A player avatar with health, grabber and view; the local one is PlayerAvatar.instance.</summary>
+        internal static PlayerAvatar Player(string name, bool local)
+        {
+            GameObject go = new GameObject(name);
+            go.AddComponent<PhotonView>().IsMine = local;
+            go.AddComponent<PlayerHealth>();
+            go.AddComponent<PhysGrabber>();
+            if (local) go.AddComponent<PlayerController>();
+            PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+            avatar.playerName = name;
+            avatar.steamID = name;
+            return avatar;
+        }
+
         internal static void SetStatic(Type type, string name, object value) =>
             AccessTools.Field(type, name).SetValue(null, value);
     }
