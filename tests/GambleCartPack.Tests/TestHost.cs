@@ -49,6 +49,43 @@ namespace GambleCartPack.Tests
             return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
 
+        /// <summary>A running level: run, round and game directors, and the game's items loaded.</summary>
+        internal static RunManager Level()
+        {
+            RunManager run = new GameObject("Run").AddComponent<RunManager>();
+            run.levels.Add(new Level());
+            run.levelShop = new Level();
+            run.levelCurrent = run.levels[0];
+            new GameObject("Round").AddComponent<RoundDirector>();
+            new GameObject("Director").AddComponent<GameDirector>();
+            new GameObject("Stats").AddComponent<StatsManager>().LoadItemsFromFolder();
+            GameObject hud = new GameObject("HUD Canvas");
+            hud.AddComponent<HUD>();
+            GameObject haul = new GameObject("Haul");
+            haul.transform.SetParent(hud.transform, false);
+            haul.AddComponent<TMPro.TextMeshProUGUI>();
+            haul.AddComponent<HaulUI>();
+            new GameObject("World Space UI").AddComponent<WorldSpaceUIParent>();
+            return run;
+        }
+
+        internal static PhysGrabCart SpawnCart(string itemName, Vector3 at) =>
+            Items.SpawnItem(Plugin.FindRegisteredItem(itemName), at, Quaternion.identity).GetComponent<PhysGrabCart>();
+
+        /// <summary>A set-up valuable worth the given dollars, with its own network view.</summary>
+        internal static ValuableObject Valuable(float dollars, Vector3 at)
+        {
+            GameObject go = new GameObject("Valuable Vase");
+            go.transform.position = at;
+            go.AddComponent<PhotonView>();
+            go.AddComponent<PhysGrabObject>();
+            go.AddComponent<PhysGrabObjectImpactDetector>();
+            ValuableObject v = go.AddComponent<ValuableObject>();
+            v.dollarValueOriginal = v.dollarValueCurrent = dollars;
+            v.dollarValueSet = true;
+            return v;
+        }
+
         /// <summary>A player avatar with health, grabber and view; the local one is PlayerAvatar.instance.</summary>
         internal static PlayerAvatar Player(string name, bool local)
         {
