@@ -64,10 +64,10 @@ namespace GambleCartPack
         /// </summary>
         private static float _elapsed;
         /// <summary>
-        /// Stage boundaries in RenderFrame are fixed at 1.05 s and 2.25 s, so the reveal stage
-        /// lasts the remaining 1.35 s including the 0.3 s fade-out.
+        /// The configured settlement delay; stage boundaries in RenderFrame are fixed at 1.05 s and
+        /// 2.25 s, so the reveal stage lasts the rest, including the 0.3 s fade-out.
         /// </summary>
-        private const float TotalSequenceDuration = 3.6f;
+        private static float TotalSequenceDuration => Plugin.SettlementDelaySeconds.Value;
 
         // 赌博结算音效状态
         private static float _lastTickSoundTime;
@@ -204,8 +204,8 @@ namespace GambleCartPack
             float alpha = 1f;
             float scale = 1f;
             // Pop-in example: at t = 0.11, k = 0.5, alpha 0.5 and scale 0.875; from 0.22 to 0.36 s
-            // the scale settles from 1.05 to 1.0. In the last 0.3 s alpha falls, e.g. t = 3.45
-            // gives 0.5.
+            // the scale settles from 1.05 to 1.0. In the last 0.3 s alpha falls, e.g. t = 5.35
+            // gives 0.5 with the default 5.5 s delay.
             if (t < 0.22f)
             {
                 float k = t / 0.22f;

@@ -60,7 +60,7 @@ namespace GambleCartPack.Tests
             new GameObject("Director").AddComponent<GameDirector>();
             new GameObject("Stats").AddComponent<StatsManager>().LoadItemsFromFolder();
             GameObject hud = new GameObject("HUD Canvas");
-            hud.AddComponent<HUD>();
+            hud.AddComponent<HUD>().hideParent = hud;
             GameObject haul = new GameObject("Haul");
             haul.transform.SetParent(hud.transform, false);
             haul.AddComponent<TMPro.TextMeshProUGUI>();
