@@ -20,7 +20,7 @@ namespace GambleCartPack.Tests
         [Fact]
         public void LoadedLateJoinPlusHasGuardOffAndCallsAllowed()
         {
-            TestHost.Start(() => new GameObject("LateJoinPlus").AddComponent<LateJoinPlusPlugin>());
+            TestHost.Start(before: () => new GameObject("LateJoinPlus").AddComponent<LateJoinPlusPlugin>());
             LevelRunning();
             new GameObject("Stats").AddComponent<StatsManager>().LoadItemsFromFolder();
 

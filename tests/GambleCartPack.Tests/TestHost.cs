@@ -41,12 +41,17 @@ namespace GambleCartPack.Tests
             SoloWinLastStandManager.ResetForNewLevel();
         }
 
-        /// <summary>Resets, lets the caller set up the scene, then starts the plug-in.</summary>
-        internal static Plugin Start(Action setup = null)
+        /// <summary>
+        /// Resets, runs <paramref name="before"/> (other plug-ins the chainloader loaded first),
+        /// starts the plug-in, then lets the caller set up the scene.
+        /// </summary>
+        internal static Plugin Start(Action setup = null, Action before = null)
         {
             Reset();
+            before?.Invoke();
+            Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             setup?.Invoke();
-            return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            return plugin;
         }
 
         /// <summary>A running level: run, round and game directors, and the game's items loaded.</summary>
