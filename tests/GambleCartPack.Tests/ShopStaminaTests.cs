@@ -34,6 +34,25 @@ namespace GambleCartPack.Tests
         }
 
         [Fact]
+        public void LevelChangesZeroVanillaCartsButKeepOwnedGambleCartsAndSkipRestarts()
+        {
+            TestHost.Start(() => TestHost.Level());
+            StatsManager stats = StatsManager.instance;
+            stats.itemsPurchased[GambleCartRegistry.VanillaSmallCartName] = 1;
+            stats.itemsPurchasedTotal[GambleCartRegistry.VanillaSmallCartName] = 4;
+            stats.itemsPurchased[GambleCartRegistry.SmallGambleCartName] = 2;
+            RunManager.instance.restarting = true;
+            RunManager.instance.ChangeLevel(false, false);
+            Assert.Equal(1, stats.itemsPurchased[GambleCartRegistry.VanillaSmallCartName]);
+
+            RunManager.instance.restarting = false;
+            RunManager.instance.ChangeLevel(false, true);
+            Assert.Equal((0, 0, 2), (stats.itemsPurchased[GambleCartRegistry.VanillaSmallCartName],
+                stats.itemsPurchasedTotal[GambleCartRegistry.VanillaSmallCartName], stats.itemsPurchased[GambleCartRegistry.SmallGambleCartName]));
+            Assert.False(stats.itemsPurchased.ContainsKey(GambleCartRegistry.BigGambleCartName));
+        }
+
+        [Fact]
         public void StaminaRechargesFromCapturedBasesWithoutCompounding()
         {
             TestHost.Start();
