@@ -31,6 +31,7 @@ namespace GambleCartPack
         private static readonly FieldInfo MaxHealthField = AccessTools.Field(typeof(PlayerHealth), "maxHealth");
         private static readonly FieldInfo AvatarDisabledField = AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
         private static readonly FieldInfo PunShopManagerField = AccessTools.Field(typeof(PunManager), "shopManager");
+        private static readonly Dictionary<Item, string> OriginalHealthPackNames = new Dictionary<Item, string>();
 
         /// <summary>
         /// A null avatar counts as disabled so callers skip it, while a missing field handle counts
@@ -65,7 +66,8 @@ namespace GambleCartPack
         /// <summary>
         /// Runs before the shop fills its item volumes and multiplies every digit run in each
         /// health pack's name by the configured multiplier, rounding up, so "(25)" with 1.5 becomes
-        /// "(38)". The name is written back onto the Item itself.
+        /// "(38)". The name is written back onto the Item itself, scaled from the name it had on
+        /// the first call, so later shop visits do not scale it again.
         /// </summary>
         [HarmonyPatch(typeof(PunManager), nameof(PunManager.ShopPopulateItemVolumes), new Type[] { })]
         [HarmonyPrefix]
@@ -83,7 +85,9 @@ namespace GambleCartPack
                 Item item = list[i];
                 if (item != null && !string.IsNullOrEmpty(item.itemName))
                 {
-                    item.itemName = Regex.Replace(item.itemName, @"\d+", m =>
+                    string name;
+                    if (!OriginalHealthPackNames.TryGetValue(item, out name)) OriginalHealthPackNames[item] = name = item.itemName;
+                    item.itemName = Regex.Replace(name, @"\d+", m =>
                     {
                         int v;
                         // A digit run that does not fit in an int fails TryParse and is left as it

@@ -34,6 +34,8 @@ namespace GambleCartPack.Tests
             PunManager pun = new GameObject("Pun").AddComponent<PunManager>();
             pun.ShopPopulateItemVolumes();
             Assert.Contains("Small Health Pack (50)", pun.shopVolumeNames);
+            pun.ShopPopulateItemVolumes();
+            Assert.Contains("Small Health Pack (50)", pun.shopVolumeNames);
 
             GameObject pack = Object.Instantiate(Resources.Load<GameObject>("Items/Item Health Pack Small"));
             EngineLoop.Run(1);
