@@ -65,8 +65,8 @@ namespace GambleCartPack
 
         /// <summary>
         /// Returns true when the door close may go ahead, and false while the banner holds it. Once
-        /// the sequence finishes, _hasPending is cleared, so the next call passes at the first
-        /// check.
+        /// the sequence finishes, _hasPending is cleared, so the finishing call and every later
+        /// one pass.
         /// </summary>
         internal static bool InterceptCloseDoor(ResultScreenUI ui)
         {
@@ -91,7 +91,7 @@ namespace GambleCartPack
             }
 
             UpdateSequence(ui);
-            return _sequenceDone;
+            return !_hasPending;
         }
 
         private static void BeginSequence(ResultScreenUI ui)

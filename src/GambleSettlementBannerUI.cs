@@ -127,10 +127,9 @@ namespace GambleCartPack
             }
 
             UpdateSequence(ui);
-            // On the finishing call, FinishSequence ends in Hide, which resets _sequenceDone to
-            // false, so that call still returns false; the next call finds _hasPending false and
-            // returns true at the first check.
-            return _sequenceDone;
+            // FinishSequence ends in Hide, which resets _sequenceDone to false, so the finishing
+            // call reads _hasPending, which only FinishSequence clears here, and passes at once.
+            return !_hasPending;
         }
 
         private static void BeginSequence(ResultScreenUI ui)
