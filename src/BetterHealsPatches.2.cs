@@ -22,6 +22,7 @@ namespace GambleCartPack
         private static readonly FieldInfo MaxHealthField = AccessTools.Field(typeof(PlayerHealth), "maxHealth");
         private static readonly FieldInfo AvatarDisabledField = AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
         private static readonly FieldInfo PunShopManagerField = AccessTools.Field(typeof(PunManager), "shopManager");
+        private static readonly Dictionary<Item, string> OriginalHealthPackNames = new Dictionary<Item, string>();
 
         [HarmonyPatch(typeof(PunManager), nameof(PunManager.ShopPopulateItemVolumes), new Type[] { })]
         [HarmonyPrefix]
@@ -51,8 +52,13 @@ namespace GambleCartPack
                 }
 
                 // Every digit run in the name is scaled, rounding up: with a multiplier of 1.5,
-                // "25" becomes "38". Text without digits is left as is.
-                item.itemName = Regex.Replace(item.itemName, @"\d+", (Match m) =>
+                // "25" becomes "38". Text without digits is left as is. The name it had on the
+                // first call is scaled, so later shop visits do not scale it again.
+                if (!OriginalHealthPackNames.TryGetValue(item, out string originalName))
+                {
+                    OriginalHealthPackNames[item] = originalName = item.itemName;
+                }
+                item.itemName = Regex.Replace(originalName, @"\d+", (Match m) =>
                 {
                     if (int.TryParse(m.Value, out int baseVal))
                     {
@@ -161,7 +167,7 @@ namespace GambleCartPack
                     continue;
                 }
 
-                player.playerHealth.HealOther(healAmount, immediately: true);
+                player.playerHealth.HealOther(healAmount, effect: true);
             }
         }
 
@@ -214,7 +220,7 @@ namespace GambleCartPack
                     continue;
                 }
 
-                player.playerHealth.HealOther(healAmount, immediately: true);
+                player.playerHealth.HealOther(healAmount, effect: true);
             }
         }
 
@@ -297,7 +303,7 @@ namespace GambleCartPack
 
                 if (toHeal > 0) 
                 {
-                    player.playerHealth.HealOther(toHeal, immediately: true);
+                    player.playerHealth.HealOther(toHeal, effect: true);
                 }
             }
         }
@@ -332,7 +338,7 @@ namespace GambleCartPack
                 { 
                     continue;
                 }
-                player.playerHealth.HealOther(Mathf.Min(regen, max - current), immediately: true);
+                player.playerHealth.HealOther(Mathf.Min(regen, max - current), effect: true);
             }
         }
 

@@ -23,6 +23,7 @@ internal static class GambleLuckHudUI
     private static int _lastShownRolled = int.MinValue;
     private static float _lastOffsetX = float.NaN;
     private static float _lastOffsetY = float.NaN;
+    private static bool _lastWasAnimating;
 
     internal static void TickHud()
     {
@@ -78,9 +79,12 @@ internal static class GambleLuckHudUI
         // A change animates for 0.65 s after LastLuckChangeTime. A negative elapsed time or a zero
         // delta shows no animation.
         bool animatingChange = elapsed >= 0f && elapsed < 0.65f && GambleLuckManager.LastLuckChangeDelta != 0;
+        // The first tick after the animation ends redraws once, which resets the scale to one.
+        bool wasAnimating = _lastWasAnimating;
+        _lastWasAnimating = animatingChange;
 
         // While animating, the text is rebuilt every frame so the scale pulse can advance.
-        if (luck != _lastShownLuck || rolled != _lastShownRolled || animatingChange)
+        if (luck != _lastShownLuck || rolled != _lastShownRolled || animatingChange || wasAnimating)
         {
             _lastShownLuck = luck;
             _lastShownRolled = rolled;
