@@ -7,9 +7,7 @@
  * list and can arm the settlement banner. ResetLocal clears both sets of counters when a level
  * starts.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 

@@ -8,7 +8,6 @@
  * second burst through a coroutine on the plugin instance.
  */
 using System.Collections;
-using TMPro;
 using UnityEngine;
 
 namespace GambleCartPack

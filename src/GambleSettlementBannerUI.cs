@@ -7,20 +7,9 @@
  * through the cached ResultScreenUI. FinishSequence and Hide clear the flags, so CloseDoor passes
  * through again until the next PreparePreArmSequence.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Pun.UtilityScripts;
-using Photon.Realtime;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using System;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
-using System.Linq;
 using TMPro;
 
 namespace GambleCartPack

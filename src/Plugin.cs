@@ -11,7 +11,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using REPOLib.Modules;
 using UnityEngine;
-using TMPro;
 using Object = UnityEngine.Object;
 
 namespace GambleCartPack

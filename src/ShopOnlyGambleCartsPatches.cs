@@ -3,7 +3,6 @@
  * by asset name against the registry constants.
  */
 using HarmonyLib;
-using UnityEngine;
 
 namespace GambleCartPack
 {

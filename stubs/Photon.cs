@@ -90,9 +90,3 @@ namespace Photon.Pun
         public static PhotonView Find(int viewID) => _views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
     }
 }
-
-namespace Photon.Pun.UtilityScripts
-{
-    /// <summary>Only here so the namespace the mod imports exists.</summary>
-    public static class PunExtensions { }
-}
