@@ -92,7 +92,7 @@ namespace GambleCartPack
                         int v;
                         // A digit run that does not fit in an int fails TryParse and is left as it
                         // was.
-                        return int.TryParse(m.Value, out v) ? Mathf.CeilToInt((float)v * Plugin.BhHealthPackMultiplier.Value).ToString() : m.Value;
+                        return int.TryParse(m.Value, out v) ? Mathf.CeilToInt(v * Plugin.BhHealthPackMultiplier.Value).ToString() : m.Value;
                     });
                 }
             }
@@ -108,7 +108,7 @@ namespace GambleCartPack
             // 1 and leaves healAmount untouched. Otherwise 25 × 1.5 rounds up to 38, and any
             // result below 1 becomes 1.
             if (Math.Abs(Math.Round(v, 2) - 1.0) > 0.001)
-                __instance.healAmount = Mathf.Max(1, Mathf.CeilToInt((float)__instance.healAmount * v));
+                __instance.healAmount = Mathf.Max(1, Mathf.CeilToInt(__instance.healAmount * v));
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace GambleCartPack
             // including the user and disabled players, then rounded up with a minimum of 1: 50
             // across 4 players gives 13 each.
             int healAmount = Plugin.BhEqualSplitTeamHealth.Value
-                ? Mathf.Max(1, Mathf.CeilToInt((float)__instance.healAmount / (float)players.Count))
+                ? Mathf.Max(1, Mathf.CeilToInt((float)__instance.healAmount / players.Count))
                 : __instance.healAmount;
 
             for (int i = 0; i < players.Count; i++)
@@ -297,7 +297,7 @@ namespace GambleCartPack
             if (!SemiFunc.RunIsLevel() || !SemiFunc.IsMasterClientOrSingleplayer()) return;
 
             _timer += Time.deltaTime;
-            float interval = Mathf.Max(1f, (float)Plugin.BhRegenIntervalSeconds.Value);
+            float interval = Mathf.Max(1f, Plugin.BhRegenIntervalSeconds.Value);
             if (_timer >= interval)
             {
                 _timer = 0f;

@@ -175,7 +175,7 @@ namespace GambleCartPack
 
             if (HostRolledCount <= 0 && HostJackpot100xCount <= 0)
             {
-                Plugin.Log.LogInfo((object)"[GambleLuck] Truck extraction: 0 gambled items this level, skipping bonus tokens.");
+                Plugin.Log.LogInfo("[GambleLuck] Truck extraction: 0 gambled items this level, skipping bonus tokens.");
                 return;
             }
 
@@ -258,13 +258,13 @@ namespace GambleCartPack
                             SemiFunc.Rarity rar = (SemiFunc.Rarity)rarities[i];
                             list.Add(rar);
                         }
-                        Plugin.Log.LogInfo((object)("[GambleLuck] Injected " + rarities.Length + " cosmetic tokens (Luck=" + finalLuck + ", Rolled=" + rolledCount + "). Total ResultScreen tokens=" + list.Count));
+                        Plugin.Log.LogInfo("[GambleLuck] Injected " + rarities.Length + " cosmetic tokens (Luck=" + finalLuck + ", Rolled=" + rolledCount + "). Total ResultScreen tokens=" + list.Count);
                     }
                 }
             }
             else
             {
-                Plugin.Log.LogInfo((object)("[GambleLuck] Settlement finished with 0 bonus tokens (Luck=" + finalLuck + ", Rolled=" + rolledCount + ")."));
+                Plugin.Log.LogInfo("[GambleLuck] Settlement finished with 0 bonus tokens (Luck=" + finalLuck + ", Rolled=" + rolledCount + ").");
             }
 
             // The banner is armed only when the config is on and at least one item was rolled this

@@ -190,7 +190,7 @@ namespace GambleCartPack
             {
                 // The prefix returns void, so the original ChangeLevel still runs after a logged
                 // error.
-                Plugin.Log.LogWarning((object)("OnBeforeChangeLevel luck/token error: " + ex));
+                Plugin.Log.LogWarning("OnBeforeChangeLevel luck/token error: " + ex);
             }
         }
 
@@ -279,11 +279,11 @@ namespace GambleCartPack
                 // Persists the cleared config options so the grants are not repeated on the next
                 // load.
                 Plugin.Instance.Config.Save();
-                Plugin.Log.LogInfo((object)("Applied local test save overrides (cart=" + wantCart + ", upgrades=" + wantUpgrade + ") to " + fileName));
+                Plugin.Log.LogInfo("Applied local test save overrides (cart=" + wantCart + ", upgrades=" + wantUpgrade + ") to " + fileName);
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)("OnLoadGame test grant failed: " + ex));
+                Plugin.Log.LogWarning("OnLoadGame test grant failed: " + ex);
             }
         }
 
@@ -321,7 +321,7 @@ namespace GambleCartPack
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)("OnPlayersAddAll upgrade boost failed: " + ex));
+                Plugin.Log.LogWarning("OnPlayersAddAll upgrade boost failed: " + ex);
             }
         }
 
