@@ -238,20 +238,20 @@ namespace GambleCartPack
                         int current;
                         // TryGetValue leaves current at 0 when the key is missing, so a missing
                         // entry becomes one and an existing count of one or more is kept.
-                        __instance.itemsPurchased.TryGetValue("Item Cart Multiplier", out current);
+                        __instance.itemsPurchased.TryGetValue(GambleCartRegistry.BigGambleCartName, out current);
                         if (current < 1)
                         {
-                            __instance.itemsPurchased["Item Cart Multiplier"] = 1;
+                            __instance.itemsPurchased[GambleCartRegistry.BigGambleCartName] = 1;
                         }
                     }
 
                     if (__instance.itemsPurchasedTotal != null)
                     {
                         int currentTotal;
-                        __instance.itemsPurchasedTotal.TryGetValue("Item Cart Multiplier", out currentTotal);
+                        __instance.itemsPurchasedTotal.TryGetValue(GambleCartRegistry.BigGambleCartName, out currentTotal);
                         if (currentTotal < 1)
                         {
-                            __instance.itemsPurchasedTotal["Item Cart Multiplier"] = 1;
+                            __instance.itemsPurchasedTotal[GambleCartRegistry.BigGambleCartName] = 1;
                         }
                     }
 

@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace GambleCartPack
 {
-    [BepInPlugin("com.codex.gamblecart", "GambleCartPack", "2.0.0")]
+    [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
@@ -811,7 +811,7 @@ namespace GambleCartPack
 
         internal static void TrySpawnGambleCartNearPlayer()
         {
-            Item cartItem = FindRegisteredItem("Item Cart Multiplier");
+            Item cartItem = FindRegisteredItem(GambleCartRegistry.BigGambleCartName);
             if (cartItem == null)
             {
                 Log.LogWarning("Cannot spawn Gamble Cart: Item Cart Multiplier not found.");
