@@ -61,18 +61,18 @@ namespace GambleCartPack
             string valueStr = SemiFunc.DollarGetString(valueBefore);
             string deltaStr = SemiFunc.DollarGetString(Mathf.Abs(valueDelta));
 
-            string sign;
+            string deltaColor;
             float fontSize = 26f;
             // Tiers 3 to 5 get their own colour and size whatever the sign. Below that, a
             // non-negative delta is green, a tier 0 loss is a larger red, and any other loss is a
             // smaller orange; tier 1 with a drop, for example, gets 25 pt at 0.95 scale.
             float scale = 1f;
-            if (tier == 5) { sign = "#FFD54F"; fontSize = 36f; scale = 1.45f; }
-            else if (tier == 4) { sign = "#E040FB"; fontSize = 32f; scale = 1.25f; }
-            else if (tier == 3) { sign = "#40C4FF"; fontSize = 29f;  scale = 1.15f; }
-            else if (valueDelta >= 0) { sign = "#69F0AE"; fontSize = 26f; scale = 1f; }
-            else if (tier == 0) { sign = "#FF1744"; fontSize = 30f; scale = 1.2f; }
-            else { sign = "#FF6E40"; fontSize = 25f; scale = 0.95f; }
+            if (tier == 5) { deltaColor = "#FFD54F"; fontSize = 36f; scale = 1.45f; }
+            else if (tier == 4) { deltaColor = "#E040FB"; fontSize = 32f; scale = 1.25f; }
+            else if (tier == 3) { deltaColor = "#40C4FF"; fontSize = 29f;  scale = 1.15f; }
+            else if (valueDelta >= 0) { deltaColor = "#69F0AE"; fontSize = 26f; scale = 1f; }
+            else if (tier == 0) { deltaColor = "#FF1744"; fontSize = 30f; scale = 1.2f; }
+            else { deltaColor = "#FF6E40"; fontSize = 25f; scale = 0.95f; }
 
             string deltaSign = valueDelta >= 0 ? " + " : " - ";
             // The multiplier appears only for tier 4 and above or tier 0, trimmed to at most three
@@ -81,7 +81,7 @@ namespace GambleCartPack
 
             tmp.fontSize = fontSize;
             tmp.text = "<color=#FFFFFF>" + valueStr + "</color>" +
-                       "<color=" + sign + "><b>" + deltaSign + deltaStr + "</b>" + multStr + "</color>";
+                       "<color=" + deltaColor + "><b>" + deltaSign + deltaStr + "</b>" + multStr + "</color>";
 
             GambleFloatingValuePopup pop = go.AddComponent<GambleFloatingValuePopup>();
             pop._rect = rect;

@@ -234,10 +234,9 @@ namespace GambleCartPack
                 if (_screenMat.HasProperty("_Color"))
                     _screenMat.SetColor("_Color", Color.white);
 
-                float a = scale;
                 _screenMat.EnableKeyword("_EMISSION");
                 if (_screenMat.HasProperty("_EmissionColor"))
-                    _screenMat.SetColor("_EmissionColor", new Color(a, a, a, 1f));
+                    _screenMat.SetColor("_EmissionColor", new Color(scale, scale, scale, 1f));
             }
         }
 

@@ -72,8 +72,8 @@ namespace GambleCartPack
                 {
                     // Tier 0 gets 45 severe smoke particles plus the impact effect and a camera
                     // shake. Any other tier below 2 gets 18 mild particles only.
-                    int poof = tier == 0 ? 45 : 18;
-                    EmitBadSmokeBurst(burstPos, poof, tier == 0);
+                    int smokeCount = tier == 0 ? 45 : 18;
+                    EmitBadSmokeBurst(burstPos, smokeCount, tier == 0);
 
                     if (tier == 0 && AssetManager.instance != null)
                     {

@@ -214,13 +214,13 @@ namespace GambleCartPack
 
             // Recounted on every frame from _rarities; rarities other than the four listed add to
             // no bucket.
-            int g = 0, b = 0, p = 0, gold = 0;
+            int green = 0, blue = 0, purple = 0, gold = 0;
             for (int i = 0; i < _rarities.Length; i++)
             {
                 SemiFunc.Rarity r = (SemiFunc.Rarity)_rarities[i];
-                if (r == SemiFunc.Rarity.Common) g++;
-                else if (r == SemiFunc.Rarity.Uncommon) b++;
-                else if (r == SemiFunc.Rarity.Rare) p++;
+                if (r == SemiFunc.Rarity.Common) green++;
+                else if (r == SemiFunc.Rarity.Uncommon) blue++;
+                else if (r == SemiFunc.Rarity.Rare) purple++;
                 else if (r == SemiFunc.Rarity.UltraRare) gold++;
             }
 
@@ -287,15 +287,15 @@ namespace GambleCartPack
                 {
                     _phase = 2;
                     // 触发最终判定音效和震动
-                    TriggerVerdictBurst(gold > 0, p > 0, b > 0, _rarities.Length > 0);
+                    TriggerVerdictBurst(gold > 0, purple > 0, blue > 0, _rarities.Length > 0);
                 }
 
                 if (_rarities.Length > 0)
                 {
                     List<string> parts = new List<string>();
-                    if (g > 0) parts.Add("<color=#69F0AE>绿币×" + g + "</color>");
-                    if (b > 0) parts.Add("<color=#40C4FF>蓝币×" + b + "</color>");
-                    if (p > 0) parts.Add("<color=#E040FB>紫币×" + p + "</color>");
+                    if (green > 0) parts.Add("<color=#69F0AE>绿币×" + green + "</color>");
+                    if (blue > 0) parts.Add("<color=#40C4FF>蓝币×" + blue + "</color>");
+                    if (purple > 0) parts.Add("<color=#E040FB>紫币×" + purple + "</color>");
                     if (gold > 0) parts.Add("<color=#FFD54F>金币×" + gold + "</color>");
                     // The fixed-gold term appears only when nonzero; the other two terms always
                     // show, even when zero.

@@ -342,9 +342,9 @@ namespace GambleCartPack
                     if (info == null || info.Instance == null) continue;
                     string guid = info.Metadata != null ? info.Metadata.GUID : "";
                     string name = info.Metadata != null ? info.Metadata.Name : "";
-                    bool isLJP = guid.Equals("sampledev.repo.latejoinplus", StringComparison.OrdinalIgnoreCase)
-                              || name.Equals("LateJoinPlus", StringComparison.OrdinalIgnoreCase);
-                    if (!isLJP) continue;
+                    bool isLateJoinPlus = guid.Equals("sampledev.repo.latejoinplus", StringComparison.OrdinalIgnoreCase)
+                                       || name.Equals("LateJoinPlus", StringComparison.OrdinalIgnoreCase);
+                    if (!isLateJoinPlus) continue;
 
                     BepInEx.Configuration.ConfigFile cfg = info.Instance.Config;
                     if (cfg == null) continue;
@@ -526,20 +526,20 @@ namespace GambleCartPack
             int sampleRate = BitConverter.ToInt32(wav, 24);
             if (channels <= 0 || sampleRate <= 0) return null;
 
-            int dataStart = 12;
+            int chunkStart = 12;
             int dataOffset = -1;
             int dataLength = 0;
-            while (dataStart + 8 <= wav.Length)
+            while (chunkStart + 8 <= wav.Length)
             {
-                int chunkId = BitConverter.ToInt32(wav, dataStart);
-                int chunkSize = BitConverter.ToInt32(wav, dataStart + 4);
+                int chunkId = BitConverter.ToInt32(wav, chunkStart);
+                int chunkSize = BitConverter.ToInt32(wav, chunkStart + 4);
                 if (chunkId == 0x61746164) // "data"
                 {
-                    dataOffset = dataStart + 8;
+                    dataOffset = chunkStart + 8;
                     dataLength = Math.Min(chunkSize, wav.Length - dataOffset);
                     break;
                 }
-                dataStart += 8 + chunkSize + (chunkSize & 1);
+                chunkStart += 8 + chunkSize + (chunkSize & 1);
             }
 
             if (dataOffset < 0 || dataLength <= 0) return null;

@@ -43,9 +43,9 @@ namespace GambleCartPack
                     continue;
                 }
 
-                bool isPlr = Plugin.PhysIsPlayerField != null && (bool)Plugin.PhysIsPlayerField.GetValue(obj);
+                bool isPlayer = Plugin.PhysIsPlayerField != null && (bool)Plugin.PhysIsPlayerField.GetValue(obj);
                 bool isEnemy = Plugin.PhysIsEnemyField != null && (bool)Plugin.PhysIsEnemyField.GetValue(obj);
-                if (isPlr || isEnemy || obj.GetComponent<PhysGrabCart>() != null)
+                if (isPlayer || isEnemy || obj.GetComponent<PhysGrabCart>() != null)
                 {
                     continue;
                 }
